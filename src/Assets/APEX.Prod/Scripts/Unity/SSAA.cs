@@ -382,7 +382,7 @@ public class SSAA : MonoBehaviour
         if(objectId == _objectId)
         {
             _collimatorRenderer = null;
-            _prop.SetLensRenderer(null, null, null);
+            _prop.SetLensCollimator(null);
         }
     }
 
