@@ -45,7 +45,8 @@ public static class Program
 			Frame(camera);
 			var upscalerInUse = ssaa.IsUsingDLSS() ? "DLSS" : ssaa.UsesFSRUpscaler() ? "FSR" : ssaa.IsUsingFSR2() ? "FSR2" : "none";
 			Console.WriteLine($"frame {frame}: ratio {ssaa.GetCurrentSSRatio().ToString(CultureInfo.InvariantCulture)}, input {ssaa.GetInputWidth()}x{ssaa.GetInputHeight()}, " +
-			                  $"output {ssaa.GetOutputWidth()}x{ssaa.GetOutputHeight()}, upscaler {upscalerInUse}, TAA samples {TemporalAntialiasing.k_SampleCount}");
+			                  $"output {ssaa.GetOutputWidth()}x{ssaa.GetOutputHeight()}, upscaler {upscalerInUse}, TAA samples {TemporalAntialiasing.k_SampleCount}, " +
+			                  $"camera depth {camera.GetComponent<Camera>().depthTextureMode}");
 			if (postProcess)
 			{
 				Console.WriteLine($"  jitter {TemporalAntialiasing.jitterPixelSpace}, TAA resolve pass disabled: {camera.GetComponent<PostProcessLayer>().TAAResolvePassDisabled}");

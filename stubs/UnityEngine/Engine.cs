@@ -64,11 +64,11 @@ namespace UnityEngine
 		// Stand-in: sends the message to the enabled behaviours only, as the player loop sends Update and LateUpdate.
 		public void SendMessage(string methodName) => Send(methodName, true);
 
-		internal void Send(string message, bool enabledOnly, params object[] args)
+		internal void Send(string message, bool enabledOnly)
 		{
 			foreach (var c in _components.ToList())
 			{
-				if (!enabledOnly || c is Behaviour b && b.enabled) Invoke(c, message, args);
+				if (!enabledOnly || c is Behaviour b && b.enabled) Invoke(c, message);
 			}
 		}
 
@@ -182,13 +182,11 @@ namespace UnityEngine
 		public bool enableRandomWrite;
 		public bool autoGenerateMips = true;
 		public bool useMipMap;
-		public int depth;
 
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
 		{
 			this.width = width;
 			this.height = height;
-			this.depth = depth;
 			this.format = format;
 		}
 
@@ -240,11 +238,8 @@ namespace UnityEngine
 		private readonly Dictionary<int, Object> _properties = new Dictionary<int, Object>();
 		private readonly HashSet<string> _keywords = new HashSet<string>();
 
-		public Shader shader;
-
 		public Material(Shader shader)
 		{
-			this.shader = shader;
 			name = shader ? shader.name : "";
 		}
 
