@@ -62,13 +62,11 @@ namespace UnityEngine
 		}
 
 		// Stand-in: sends the message to the enabled behaviours only, as the player loop sends Update and LateUpdate.
-		public void SendMessage(string methodName) => Send(methodName, true);
-
-		internal void Send(string message, bool enabledOnly)
+		public void SendMessage(string methodName)
 		{
 			foreach (var c in _components.ToList())
 			{
-				if (!enabledOnly || c is Behaviour b && b.enabled) Invoke(c, message);
+				if (c is Behaviour b && b.enabled) Invoke(c, methodName);
 			}
 		}
 
@@ -140,8 +138,8 @@ namespace UnityEngine
 		// the image effects (OnRenderImage) in component order, OnPostRender.
 		public void Render()
 		{
-			gameObject.Send("OnPreCull", true);
-			gameObject.Send("OnPreRender", true);
+			gameObject.SendMessage("OnPreCull");
+			gameObject.SendMessage("OnPreRender");
 			Graphics.FrameLog.Add($"Camera: {pixelWidth}x{pixelHeight} into {(targetTexture ? targetTexture.ToString() : "Screen")}");
 			foreach (var buffer in _buffers.Values.SelectMany(b => b).ToList()) Graphics.ExecuteCommandBuffer(buffer);
 
@@ -156,7 +154,7 @@ namespace UnityEngine
 				source = destination;
 			}
 
-			gameObject.Send("OnPostRender", true);
+			gameObject.SendMessage("OnPostRender");
 		}
 	}
 
