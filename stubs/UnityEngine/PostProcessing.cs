@@ -5,7 +5,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	public class PostProcessLayer : MonoBehaviour
 	{
 		private int _frame;
-		private Vector2 _jitter;
 
 		public bool TAAResolvePassDisabled { get; private set; }
 
@@ -13,8 +12,7 @@ namespace UnityEngine.Rendering.PostProcessing
 		private void OnPreCull()
 		{
 			int index = _frame++ / TemporalAntialiasing.JitterSamplesGeneratorRepeatCount % TemporalAntialiasing.k_SampleCount + 1;
-			_jitter = new Vector2(Halton(index, 2) - 0.5f, Halton(index, 3) - 0.5f);
-			TemporalAntialiasing.jitterPixelSpace = _jitter;
+			TemporalAntialiasing.jitterPixelSpace = new Vector2(Halton(index, 2) - 0.5f, Halton(index, 3) - 0.5f);
 		}
 
 		private static float Halton(int index, int radix)
@@ -27,7 +25,7 @@ namespace UnityEngine.Rendering.PostProcessing
 			return result;
 		}
 
-		public Vector2 GetPixelJitterValues() => _jitter;
+		public Vector2 GetPixelJitterValues() => TemporalAntialiasing.jitterPixelSpace;
 
 		public void DisableTAAResolvePass(bool disable) => TAAResolvePassDisabled = disable;
 	}
