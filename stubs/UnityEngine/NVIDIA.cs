@@ -23,7 +23,7 @@ namespace UnityEngine.NVIDIA
 		public override string ToString() => $"{inputRTWidth}x{inputRTHeight} -> {outputRTWidth}x{outputRTHeight} quality {(int)quality}";
 	}
 
-	public class DLSSCommandExecutionData
+	public struct DLSSCommandExecutionData
 	{
 		public float jitterOffsetX, jitterOffsetY, mvScaleX, mvScaleY, sharpness;
 		public bool reset, invertYAxis;
@@ -41,7 +41,9 @@ namespace UnityEngine.NVIDIA
 	public class DLSSContext
 	{
 		public DLSSCommandInitializationData initData { get; internal set; }
-		public DLSSCommandExecutionData executeData { get; } = new DLSSCommandExecutionData();
+		private DLSSCommandExecutionData _executeData;
+
+		public ref DLSSCommandExecutionData executeData => ref _executeData;
 	}
 
 	public class GraphicsDevice

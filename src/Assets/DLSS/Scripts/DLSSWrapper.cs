@@ -129,7 +129,7 @@ namespace DLSSWrapper
                 _context = _device.CreateFeature(buffer, initData);
             }
 
-            var data = _context.executeData;
+            ref var data = ref _context.executeData;
             // The frame's own jitter; JitterOffsets is the layer's jitter of the frame before (read in Update).
             data.jitterOffsetX = jitter.x;
             data.jitterOffsetY = jitter.y;
