@@ -39,7 +39,7 @@ public class SSAAImpl : MonoBehaviour {
     private CommandBuffer _cmdBufAfterForwardOpaque = null;
 
     float _currentSSRatio = 1f;
-    float _nextSSRation = 1f;
+    float _nextSSRatio = 1f;
     
     public bool FlippedV = false;
 
@@ -288,7 +288,7 @@ public class SSAAImpl : MonoBehaviour {
     
     public void Switch(float superSamplingRatio)
     {
-        _nextSSRation = superSamplingRatio;
+        _nextSSRatio = superSamplingRatio;
     }
 
     public float ComputeOptimalResamplingFactor(int outputWidth, int outputHeight, int quality)
@@ -443,7 +443,7 @@ public class SSAAImpl : MonoBehaviour {
         {
             _prevWidth = _currentCamera.pixelWidth;
             _prevHeight =_currentCamera.pixelHeight;
-            _currentSSRatio = _nextSSRation; 
+            _currentSSRatio = _nextSSRatio; 
             ApplySwitch();
             if (CurrentState == SSState.DOWNSCALE)
             {
@@ -454,7 +454,7 @@ public class SSAAImpl : MonoBehaviour {
 
     private bool NeedToApplySwitch()
     {
-        return _nextSSRation != _currentSSRatio || _prevWidth != _currentCamera.pixelWidth || _prevHeight != _currentCamera.pixelHeight;
+        return _nextSSRatio != _currentSSRatio || _prevWidth != _currentCamera.pixelWidth || _prevHeight != _currentCamera.pixelHeight;
     }
 
     
