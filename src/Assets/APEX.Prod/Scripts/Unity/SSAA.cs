@@ -122,17 +122,17 @@ public class SSAA : MonoBehaviour
             _collimatorMaterial = new Material(CollimatorShader);
         }
 
-        List<Vector4> someList = new List<Vector4>();
+        List<Vector4> initialHistory = new List<Vector4>();
         for (int i = 0; i < OPTIC_HISTORY_BUFFER_SIZE; ++i)
         {
-            someList.Add(new Vector4(i, 0, 0, 1));
+            initialHistory.Add(new Vector4(i, 0, 0, 1));
         }
 
         for (int j = 0; j < _opticLensVerticesHistory.Length; j++)
         {
             int stride = Marshal.SizeOf(typeof(Vector4));
             _opticLensVerticesHistory[j] = new ComputeBuffer(OPTIC_HISTORY_BUFFER_SIZE, stride, ComputeBufferType.Structured);
-            _opticLensVerticesHistory[j].SetData(someList);
+            _opticLensVerticesHistory[j].SetData(initialHistory);
             _opticLensVerticesHistory[j].name = "LensVerticesHistoryBuffer" + j;
         }
 
