@@ -425,13 +425,13 @@ public class SSAA : MonoBehaviour
 
     public bool IsUsingDLSS()
     {
-        if (!(_impl != null)) return false;
+        if (_impl == null) return false;
         return _impl.IsUsingDLSS();
     }
 
     public bool IsUsingFSR2()
     {
-        if (!(_impl != null)) return false;
+        if (_impl == null) return false;
         return _impl.IsUsingFSR2();
     }
 
