@@ -29,7 +29,7 @@ using Rect = UnityEngine.Rect;
 using Renderer = UnityEngine.Renderer;
 
 [ExecuteInEditMode]
-[RequireComponent(typeof(UnityEngine.Camera))]
+[RequireComponent(typeof(Camera))]
 public class SSAAImpl : MonoBehaviour {
 
     Camera _currentCamera = null;
@@ -334,7 +334,7 @@ public class SSAAImpl : MonoBehaviour {
                     out optimalHeight, out minWidth, out minHeight, out maxWidth, out maxHeight, out properMip))
                 return 1f;
             
-            return (float)optimalWidth / (float)outputWidth;
+            return (float)optimalWidth / outputWidth;
         }
 
         return 1f;
@@ -423,8 +423,7 @@ public class SSAAImpl : MonoBehaviour {
  
     private void OnPreRender()
     {
-        DepthTextureMode flags = GetCameraFlags();
-        _currentCamera.depthTextureMode |= flags;
+        _currentCamera.depthTextureMode |= GetCameraFlags();
     }
   
     private void OnPostRender()

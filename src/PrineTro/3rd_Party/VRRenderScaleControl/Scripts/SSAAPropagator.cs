@@ -136,7 +136,7 @@ public class SSAAPropagator : MonoBehaviour
 		    _resampledColorTargetLDR[0].width != width || 
 		    _resampledColorTargetLDR[0].height != height)
 		{
-			var rtFormat = UnityEngine.RenderTextureFormat.ARGB32;
+			var rtFormat = RenderTextureFormat.ARGB32;
 
 			_resampledColorTargetLDR[0] = new RenderTexture(width, height, 0, rtFormat);
 			_resampledColorTargetLDR[0].name = "SSAAPropagator0LDR";
@@ -309,7 +309,7 @@ public class SSAAPropagator : MonoBehaviour
 		    _resampledColorTargetLDR[0].width != width ||
 		    _resampledColorTargetLDR[0].height != height)
 		{
-			var rtFormat = UnityEngine.RenderTextureFormat.ARGB32;
+			var rtFormat = RenderTextureFormat.ARGB32;
 
 			_resampledColorTargetLDR[0] = new RenderTexture(width, height, 0, rtFormat);
 			_resampledColorTargetLDR[0].name = "SSAAPropagator0LDR";
