@@ -17,10 +17,6 @@ namespace UnityEngine
 		public RequireComponent(Type type) { }
 	}
 
-	public static class Debug { }
-
-	public static class Input { }
-
 	public class Object
 	{
 		public string name { get; set; } = "";

@@ -9,7 +9,6 @@ using RenderTextureFormat = UnityEngine.RenderTextureFormat;
 using Camera = UnityEngine.Camera;
 using Vector3 = UnityEngine.Vector3;
 using Material = UnityEngine.Material;
-using Input = UnityEngine.Input;
 using Vector2 = UnityEngine.Vector2;
 using DepthTextureMode = UnityEngine.DepthTextureMode;
 using Object = UnityEngine.Object;
